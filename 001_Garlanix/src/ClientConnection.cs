@@ -103,7 +103,7 @@ internal sealed class ClientConnection : BriroVikRawBase
             }
 
             this.connectionId = connectionId;
-            ConnectionBridge.SetLogCallback(connectionId, LogMessage);
+            ConnectionInterop.SetLogCallback(connectionId, LogMessage);
             Connections[connectionId] = this;
             closingConnections.Reset();
             outgoingMessages.Start();
@@ -133,7 +133,7 @@ internal sealed class ClientConnection : BriroVikRawBase
 
             connectionId = this.connectionId;
             StopMessageQueue();
-            ConnectionBridge.Close(connectionId);
+            ConnectionInterop.Close(connectionId);
             waitHandle = disconnectedEvent;
             retval = true;
         }
@@ -171,7 +171,7 @@ internal sealed class ClientConnection : BriroVikRawBase
     {
         // Only one read is outstanding at a time; the next is issued from OnReadCompleted after a
         // success. If a read can't start, disconnectedEvent is set so a waiting Close returns.
-        if (ConnectionBridge.AsyncRead(connectionId, ReadCompleted) == false)
+        if (ConnectionInterop.AsyncRead(connectionId, ReadCompleted) == false)
         {
             TraceError("Failed reading.");
             try { disconnectedEvent.Set(); }
@@ -238,7 +238,7 @@ internal sealed class ClientConnection : BriroVikRawBase
 
     /// <summary>
     /// True means queued, not written. Example: an empty array, or one longer than
-    /// Settings.MaxMessageLength, returns false before the connection is checked.
+    /// BriroVik.MaxMessageSize, returns false before the connection is checked.
     /// </summary>
     public bool SendMessageAsync(byte[] message, int millisecondsTimeout)
     {
@@ -248,8 +248,8 @@ internal sealed class ClientConnection : BriroVikRawBase
             case { Length: 0 }:
                 TraceError("Message can't be null or empty.");
                 return false;
-            case { Length: > (int)Settings.MaxMessageLength }:
-                TraceError($"Message length exceeds maximum; message.Length = {message.Length}, maximum = {Settings.MaxMessageLength}.");
+            case { Length: > (int)BriroVik.MaxMessageSize }:
+                TraceError($"Message length exceeds maximum; message.Length = {message.Length}, maximum = {BriroVik.MaxMessageSize}.");
                 return false;
         }
 
@@ -277,7 +277,7 @@ internal sealed class ClientConnection : BriroVikRawBase
             {
                 connId = Volatile.Read(ref connectionId);
                 if (IntPtr.Zero == connId) { TraceWarning("Lost connection. Dropping message."); break; }
-                var result = ConnectionBridge.AsyncWrite(connId, outgoing.Message, (uint)outgoing.Message.Length, WriteCompleted);
+                var result = ConnectionInterop.AsyncWrite(connId, outgoing.Message, (uint)outgoing.Message.Length, WriteCompleted);
                 if (result == false) { TraceError("Failed writing."); break; }
                 // Index 0 means the write completed and 1 means closing; any other value is
                 // WaitHandle.WaitTimeout. Example: with a timeout of 500 and no completion within

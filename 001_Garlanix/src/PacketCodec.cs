@@ -34,7 +34,7 @@ internal static class PacketCodec
     /// <summary>
     /// Marker bytes that TryPack writes first and TryUnpack compares byte by byte.
     /// </summary>
-    private static readonly byte[] s_prefix;
+    private static readonly byte[] s_prefix = { (byte)'P', (byte)'L', (byte)'E', (byte)'A', (byte)'S', (byte)'E', 0 };
 
     /// <summary>
     /// Both directions use the same encoding, so the byte count checked in TryPack is the count

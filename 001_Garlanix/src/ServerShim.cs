@@ -25,7 +25,7 @@ internal static class ServerShim
                 global::TraceLogger.TraceError("BriroVik ERROR GarlanixLocalConnectionServer.Create: invalid argument");
                 return false;
             }
-            if (!global::NativeLoader.Instance.IsLoaded)
+            if (!global::NativeLibraryLoader.Instance.IsLoaded)
             {
                 global::TraceLogger.TraceError("BriroVik ERROR GarlanixLocalConnectionServer.Create: library not loaded");
                 return false;

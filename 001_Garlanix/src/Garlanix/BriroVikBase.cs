@@ -38,6 +38,12 @@ namespace Garlanix
             #region protected
 
             /// <summary>
+            /// The default wait, in milliseconds, of the derived classes' connect, disconnect and
+            /// send calls.
+            /// </summary>
+            protected const int WaitForDefault = global::Garlanix.LocalConnection.BriroVik.DefaultConnectionTimeout;
+
+            /// <summary>
             /// Logs only the exception's type name and message, not its stack trace. For example,
             /// "open" with an IOException saying "denied" becomes "open EXCEPTION IOException:
             /// denied" before the usual formatting.

@@ -1,5 +1,5 @@
 /*
- * Wraps a client handle of type IntPtr, obtained through ClientBridge, in a managed client that
+ * Wraps a client handle of type IntPtr, obtained through ClientInterop, in a managed client that
  * connects to a named local server, learns the outcome through callbacks and sends byte messages
  * through a ClientConnection channel. Connect and ConnectAsync check the name, renew cancellation
  * if needed and call ReconnectAsync, which creates the handle, registers the instance in a static
@@ -253,7 +253,7 @@ namespace Garlanix.LocalConnection
         /// <returns><see langword="true"/> on success, otherwise <see langword="false"/>.</returns>
         public bool Connect(string serverName)
         {
-            return Connect(serverName, BriroVikConstants.DefaultConnectionWaitTime);
+            return Connect(serverName, BriroVik.DefaultConnectionTimeout);
         }
 
         /// <summary>
@@ -373,7 +373,7 @@ namespace Garlanix.LocalConnection
                 _clientCreated = false;
                 var config = GetConfig(AutoReconnectInterval);
 
-                if (!ClientBridge.Create(ServerName, config, out var clientId))
+                if (!ClientInterop.Create(ServerName, config, out var clientId))
                 {
                     Cleanup();
                     TraceError("Failed to create client.");
@@ -385,13 +385,13 @@ namespace Garlanix.LocalConnection
                 // Registered before StartEx, so a callback that arrives as soon as the client
                 // starts can already find this instance.
                 s_clients[ClientId] = this;
-                ClientBridge.SetLogCallback(ClientId, OnLogMessageCallback);
+                ClientInterop.SetLogCallback(ClientId, OnLogMessageCallback);
                 _clientCreated = true;
 
                 // Cleared before StartEx so that, if StartEx fails, Cleanup skips Stop and only
                 // disposes the handle.
                 _started = false;
-                if (!ClientBridge.StartEx(ClientId, OnClientConnectedCallback, OnFailedConnectionCallback))
+                if (!ClientInterop.StartEx(ClientId, OnClientConnectedCallback, OnFailedConnectionCallback))
                 {
                     Cleanup();
                     TraceError("Failed to start client.");
@@ -410,7 +410,7 @@ namespace Garlanix.LocalConnection
         /// <returns><see langword="true"/> on success, otherwise <see langword="false"/>.</returns>
         public bool Disconnect()
         {
-            return Disconnect(BriroVikConstants.DefaultConnectionWaitTime);
+            return Disconnect(BriroVik.DefaultConnectionTimeout);
         }
 
         /// <summary>
@@ -485,14 +485,14 @@ namespace Garlanix.LocalConnection
             if (_started)
             {
                 _messageChannel.Close();
-                ClientBridge.Stop(ClientId);
+                ClientInterop.Stop(ClientId);
                 _started = false;
             }
 
             if (_clientCreated)
             {
                 s_clients.TryRemove(ClientId, out _);
-                ClientBridge.Dispose(ClientId);
+                ClientInterop.Dispose(ClientId);
                 ClientId = IntPtr.Zero;
                 _clientCreated = false;
             }
@@ -635,7 +635,7 @@ namespace Garlanix.LocalConnection
         public bool SendMessageAsync(byte[] message)
         {
             // Uses the default wait time, like the other overloads.
-            return SendMessageAsync(message, BriroVikConstants.DefaultConnectionWaitTime);
+            return SendMessageAsync(message, BriroVik.DefaultConnectionTimeout);
         }
 
         /// <summary>

@@ -188,7 +188,7 @@ public class BriroVikRawServer : BriroVikRawBase
     /// <summary>
     /// Sends async a message to all clients connected to the servers
     /// </summary>
-    public bool SendMessageAsync(byte[] message) => SendMessageAsync(message, Settings.DefaultMillisecondsTimeout);
+    public bool SendMessageAsync(byte[] message) => SendMessageAsync(message, BriroVik.DefaultSendMessageTimeout);
 
     /// <summary>
     /// Tries every connection even after one fails and returns false if any did. Example: with no
@@ -208,7 +208,7 @@ public class BriroVikRawServer : BriroVikRawBase
         return retval;
     }
 
-    public bool SendMessageAsync(string clientId, byte[] message) => SendMessageAsync(clientId, message, Settings.DefaultMillisecondsTimeout);
+    public bool SendMessageAsync(string clientId, byte[] message) => SendMessageAsync(clientId, message, BriroVik.DefaultSendMessageTimeout);
     /// <summary>
     /// A null or empty clientId broadcasts to all; an unknown id returns false. Ids are the decimal
     /// string of the connection handle, as built in OnClientConnected.

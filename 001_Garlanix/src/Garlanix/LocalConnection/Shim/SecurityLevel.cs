@@ -1,0 +1,6 @@
+namespace Garlanix.LocalConnection.Shim;
+
+public enum SecurityLevel
+{
+    High = 2,
+}

@@ -43,7 +43,7 @@ namespace {
 
 enum LogLevel { LogInfo = 1, LogWarning = 2, LogError = 3 };
 enum ErrorCode { OK = 0, InvalidHandle = 1, ConnectionClosed = 2, MessageTooLarge = 3, IoFailure = 4 };
-enum ConnectionError : uint16_t { ServerNotFound = 1, SystemError = 3 };
+enum ConnectionError : uint16_t { ServerNotFound = 1, SystemError = 2 };
 
 struct LogSinks {
     std::mutex mutex;

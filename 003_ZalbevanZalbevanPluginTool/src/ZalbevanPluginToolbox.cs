@@ -6,6 +6,7 @@ namespace Zalbevan.ZalbevanPluginTool
     using System.Linq;
     using System.Text;
     using System.Text.Json;
+    using System.Text.RegularExpressions;
     using YamlDotNet.Serialization;
     using YamlDotNet.Serialization.NamingConventions;
 
@@ -69,9 +70,10 @@ namespace Zalbevan.ZalbevanPluginTool
                 return false;
             }
 
-            foreach (var folder in folders.Where(folder => Directory.Exists(folder) == false))
+            var missingFolder = folders.FirstOrDefault(folder => Directory.Exists(folder) == false);
+            if (missingFolder != null)
             {
-                Console.WriteLine($"Folder not found: {folder}");
+                Console.WriteLine($"Folder not found: {missingFolder}");
                 return false;
             }
 
@@ -294,7 +296,7 @@ namespace Zalbevan.ZalbevanPluginTool
         /// </summary>
         private static String ToPascalCase(String text)
         {
-            var words = text.Split(text.Where(character => Char.IsLetterOrDigit(character) == false).Distinct().ToArray(), StringSplitOptions.RemoveEmptyEntries);
+            var words = Regex.Split(text, @"[^\p{L}\p{Nd}]+").Where(word => word.Length > 0);
             var name = String.Concat(words.Select(word => Char.ToUpperInvariant(word[0]) + word.Substring(1)));
             return name.Length == 0 || Char.IsDigit(name[0]) ? "_" + name : name;
         }

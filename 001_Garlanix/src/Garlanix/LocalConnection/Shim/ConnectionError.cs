@@ -6,6 +6,5 @@ namespace Garlanix.LocalConnection.Shim;
 public enum ConnectionError : ushort
 {
     ServerNotFound = 1,
-    InvalidName = 2,
-    SystemError = 3,
+    SystemError = 2,
 }

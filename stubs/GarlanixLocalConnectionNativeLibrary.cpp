@@ -305,23 +305,29 @@ bool stopClient(const std::shared_ptr<Client>& client) {
     return true;
 }
 
+template <class T>
+void* make(const char* connectionName, Config config) {
+    auto item = std::make_shared<T>();
+    if (!makeAddress(connectionName, *item)) return nullptr;
+    item->config = config;
+    return add(item);
+}
+
+template <class T>
+int32_t addLogSink(void* handle, LogMessageFn messageCallback) {
+    auto item = find<T>(handle);
+    if (!item || !messageCallback) return 0;
+    item->logs.add(messageCallback);
+    return 1;
+}
+
 }  // namespace
 
 extern "C" {
 
-void* makeServer(const char* connectionName, Config config) {
-    auto server = std::make_shared<Server>();
-    if (!makeAddress(connectionName, *server)) return nullptr;
-    server->config = config;
-    return add(server);
-}
+void* makeServer(const char* connectionName, Config config) { return make<Server>(connectionName, config); }
 
-int32_t addServerLogSink(void* serverId, LogMessageFn messageCallback) {
-    auto server = find<Server>(serverId);
-    if (!server || !messageCallback) return 0;
-    server->logs.add(messageCallback);
-    return 1;
-}
+int32_t addServerLogSink(void* serverId, LogMessageFn messageCallback) { return addLogSink<Server>(serverId, messageCallback); }
 
 int32_t startServer(void* serverId, ConnectedFn connected) {
     auto server = find<Server>(serverId);
@@ -357,19 +363,9 @@ void disposeServer(void* serverId) {
     remove<Server>(serverId);
 }
 
-void* makeClient(const char* connectionName, Config config) {
-    auto client = std::make_shared<Client>();
-    if (!makeAddress(connectionName, *client)) return nullptr;
-    client->config = config;
-    return add(client);
-}
+void* makeClient(const char* connectionName, Config config) { return make<Client>(connectionName, config); }
 
-int32_t addClientLogSink(void* clientId, LogMessageFn messageCallback) {
-    auto client = find<Client>(clientId);
-    if (!client || !messageCallback) return 0;
-    client->logs.add(messageCallback);
-    return 1;
-}
+int32_t addClientLogSink(void* clientId, LogMessageFn messageCallback) { return addLogSink<Client>(clientId, messageCallback); }
 
 int32_t startClientEx(void* clientId, ConnectedFn connected, FailedConnectionFn failedConnection) {
     auto client = find<Client>(clientId);
@@ -396,10 +392,7 @@ void disposeClient(void* clientId) {
 }
 
 int32_t addConnectionLogSink(void* connectionId, LogMessageFn messageCallback) {
-    auto connection = find<Connection>(connectionId);
-    if (!connection || !messageCallback) return 0;
-    connection->logs.add(messageCallback);
-    return 1;
+    return addLogSink<Connection>(connectionId, messageCallback);
 }
 
 void asyncReadConnection(void* connectionId, ReadCompletionFn readComplete) {

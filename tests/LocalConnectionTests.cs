@@ -110,6 +110,37 @@ public class LocalConnectionTests
     }
 
     [Fact]
+    public void AutoReconnectWithTheDefaultIntervalTriesAgainAfterADrop()
+    {
+        var name = NewName();
+        using var server = new BriroVikRawServer();
+        using var client = new BriroVikRawClient { AutoReconnect = true };
+        var retried = new TaskCompletionSource<int>();
+        client.ClientConnectionFailed += (s, e) => retried.TrySetResult(e.ErrorCode);
+        server.Start(name);
+        Assert.True(client.Connect(name));
+
+        server.Stop();
+
+        Assert.Equal(1, Result(retried));
+    }
+
+    [Fact]
+    public void ConcurrentChannelConnectsMakeOneConnection()
+    {
+        var name = NewName();
+        using var server = new BriroVikChannelServer();
+        using var client = new BriroVikChannelClient();
+        var start = new Barrier(2);
+        Assert.True(server.Start(name));
+
+        var results = new[] { 0, 1 }.AsParallel().WithDegreeOfParallelism(2)
+            .Select(_ => { start.SignalAndWait(); return client.Connect(name); }).ToArray();
+
+        Assert.Equal(1, results.Count(connected => connected));
+    }
+
+    [Fact]
     public void ChannelMessagesKeepTheirChannelNameAndFlags()
     {
         var name = NewName();

@@ -189,14 +189,7 @@ internal sealed class ClientConnection : BriroVikRawBase
         if (!callStatus)
         {
             TraceError($"Call AsyncRead failed.");
-            try
-            {
-                _ = disconnectedEvent.Set();
-            }
-            catch (ObjectDisposedException)
-            {
-                // the event was already disposed - see Dispose() - no need to panic
-            }
+            HandleDisconnected(connectionId);
         }
     }
 

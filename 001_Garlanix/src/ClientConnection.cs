@@ -170,12 +170,11 @@ internal sealed class ClientConnection : BriroVikRawBase
     private void ReadAsync()
     {
         // Only one read is outstanding at a time; the next is issued from OnReadCompleted after a
-        // success. If a read can't start, disconnectedEvent is set so a waiting Close returns.
+        // success. If a read can't start, the disconnect path runs as for a failed read.
         if (ConnectionInterop.AsyncRead(connectionId, ReadCompleted) == false)
         {
             TraceError("Failed reading.");
-            try { disconnectedEvent.Set(); }
-            catch (ObjectDisposedException) { return; }
+            HandleDisconnected(connectionId);
         }
     }
 

@@ -134,11 +134,12 @@ public sealed class BriroVikChannelClient : BriroVikBase
                 TraceWarning($"Already connected to \"{ServerName}\"");
                 return false;
             }
-        }
 
-        // In the async case the timeout is not used, and the result is whatever the raw client's
-        // ConnectAsync returns.
-        return async ? _client.ConnectAsync(serverName) : _client.Connect(serverName, millisecondsTimeout);
+            // In the async case the timeout is not used, and the result is whatever the raw
+            // client's ConnectAsync returns. It runs under _connectLock, so no other connect or
+            // Dispose comes between the checks and this call.
+            return async ? _client.ConnectAsync(serverName) : _client.Connect(serverName, millisecondsTimeout);
+        }
     }
 
     /// <summary>Disconnects this client from its current server, synchronously and with the default timeout.</summary>
@@ -168,7 +169,7 @@ public sealed class BriroVikChannelClient : BriroVikBase
                 return true;
             }
 
-            // Unlike connect, the raw disconnect call runs while _connectLock is held.
+            // As in connect, the raw disconnect call runs while _connectLock is held.
             return async ? _client.DisconnectAsync() : _client.Disconnect(millisecondsTimeout);
         }
     }

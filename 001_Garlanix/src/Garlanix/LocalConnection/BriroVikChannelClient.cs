@@ -217,15 +217,16 @@ namespace Garlanix.LocalConnection
                     // duplicate connect reports false.
                     return connected;
                 }
+
+                // Do the raw connect thing, still under the lock, so another connect or `Dispose`
+                // cannot run between the check above and this call
+                bool result = async ?
+                    RawClient.ConnectAsync(serverName) :
+                    RawClient.Connect(serverName, millisecondsTimeout);
+
+                // Done
+                return result;
             }
-
-            // Do the raw connect thing
-            bool result = async ?
-                RawClient.ConnectAsync(serverName) :
-                RawClient.Connect(serverName, millisecondsTimeout);
-
-            // Done
-            return result;
         }
         #endregion
         #region "CONNECT & DISCONNECT"

@@ -137,7 +137,7 @@ namespace Garlanix.LocalConnection
 			this.InstanceId = $"[{prefix}] #{mInstanceIdCount:D3}";
 
 			if (IntPtr.Zero != instanceId)
-				TraceInfo($"Wrapping native handle 0x{instanceId} for \"{ServerName}\"");
+				TraceInfo($"Wrapping native handle 0x{instanceId:X} for \"{ServerName}\"");
 			else
 				TraceInfo("No underlying native handle yet");
 		}

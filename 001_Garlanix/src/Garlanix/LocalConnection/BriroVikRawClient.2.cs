@@ -349,7 +349,7 @@ namespace Garlanix.LocalConnection
 
         private void OnFailedConnection(ConnectionError connectionError)
         {
-            TraceInfo($"Faild to connect to server with error code=0x{(ushort)connectionError}, reason={connectionError}.");
+            TraceInfo($"Faild to connect to server with error code=0x{(ushort)connectionError:X}, reason={connectionError}.");
 
             // The handler is copied to a local so a concurrent remove cannot set the field to null
             // between the check and the call.
@@ -396,9 +396,9 @@ namespace Garlanix.LocalConnection
                 {
                     if (AutoReconnect)
                     {
-                        // The interval is in milliseconds and must be greater than zero, because
-                        // Timer.Interval rejects zero or negative values.
-                        mReconnectTimer.Interval = AutoReconnectInterval;
+                        // The interval is in milliseconds. Timer.Interval rejects zero or negative
+                        // values, so those wait the least it allows.
+                        mReconnectTimer.Interval = Math.Max(1, AutoReconnectInterval);
                         // AutoReset is false, so each disconnect schedules at most one reconnect
                         // attempt.
                         mReconnectTimer.Enabled = true;

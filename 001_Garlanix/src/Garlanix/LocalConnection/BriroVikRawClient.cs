@@ -517,7 +517,8 @@ namespace Garlanix.LocalConnection
                 {
                     if (AutoReconnect)
                     {
-                        _reconnectTimer.Interval = AutoReconnectInterval;
+                        // Timer.Interval rejects zero (the default), so zero waits the shortest time it allows
+                        _reconnectTimer.Interval = Math.Max(1, AutoReconnectInterval);
                         _reconnectTimer.Enabled = true;
                     }
                 }

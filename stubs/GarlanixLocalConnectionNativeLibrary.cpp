@@ -262,7 +262,7 @@ void acceptLoop(std::shared_ptr<Server> server, ConnectedFn connected) {
     }
 }
 
-bool stopServer(const std::shared_ptr<Server>& server) {
+bool stop(const std::shared_ptr<Server>& server) {
     if (!server->listening) return false;
     server->listening = false;
     ::shutdown(server->fd, SHUT_RDWR);   // ends the blocked accept
@@ -294,7 +294,7 @@ void connectLoop(std::shared_ptr<Client> client, ConnectedFn connected, FailedCo
     }
 }
 
-bool stopClient(const std::shared_ptr<Client>& client) {
+bool stop(const std::shared_ptr<Client>& client) {
     if (!client->connector.joinable()) return false;
     {
         std::lock_guard<std::mutex> lock(client->mutex);
@@ -319,6 +319,20 @@ int32_t addLogSink(void* handle, LogMessageFn messageCallback) {
     if (!item || !messageCallback) return 0;
     item->logs.add(messageCallback);
     return 1;
+}
+
+template <class T>
+int32_t stop(void* handle) {
+    auto item = find<T>(handle);
+    return item && stop(item) ? 1 : 0;
+}
+
+template <class T>
+void dispose(void* handle) {
+    auto item = find<T>(handle);
+    if (!item) return;
+    stop(item);
+    remove<T>(handle);
 }
 
 }  // namespace
@@ -351,17 +365,9 @@ int32_t isServerListening(void* serverId) {
     return server && server->listening ? 1 : 0;
 }
 
-int32_t stopServer(void* serverId) {
-    auto server = find<Server>(serverId);
-    return server && stopServer(server) ? 1 : 0;
-}
+int32_t stopServer(void* serverId) { return stop<Server>(serverId); }
 
-void disposeServer(void* serverId) {
-    auto server = find<Server>(serverId);
-    if (!server) return;
-    stopServer(server);
-    remove<Server>(serverId);
-}
+void disposeServer(void* serverId) { dispose<Server>(serverId); }
 
 void* makeClient(const char* connectionName, Config config) { return make<Client>(connectionName, config); }
 
@@ -379,17 +385,9 @@ int32_t startClient(void* clientId, ConnectedFn connected) {
     return startClientEx(clientId, connected, nullptr);
 }
 
-int32_t stopClient(void* clientId) {
-    auto client = find<Client>(clientId);
-    return client && stopClient(client) ? 1 : 0;
-}
+int32_t stopClient(void* clientId) { return stop<Client>(clientId); }
 
-void disposeClient(void* clientId) {
-    auto client = find<Client>(clientId);
-    if (!client) return;
-    stopClient(client);
-    remove<Client>(clientId);
-}
+void disposeClient(void* clientId) { dispose<Client>(clientId); }
 
 int32_t addConnectionLogSink(void* connectionId, LogMessageFn messageCallback) {
     return addLogSink<Connection>(connectionId, messageCallback);

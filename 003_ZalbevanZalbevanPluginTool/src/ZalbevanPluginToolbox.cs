@@ -36,7 +36,7 @@ namespace Zalbevan.ZalbevanPluginTool
 
             if (Directory.Exists(path))
             {
-                return this.VerifyMetadata(Path.Combine(path, MetadataFolder, MetadataFileName), name => ReadFile(Path.Combine(path, MetadataFolder, name)), out result);
+                return this.VerifyMetadataFolder(Path.Combine(path, MetadataFolder), out result);
             }
 
             if (File.Exists(path) == false)
@@ -63,7 +63,8 @@ namespace Zalbevan.ZalbevanPluginTool
             }
 
             var baseDirectory = Path.GetDirectoryName(Path.GetFullPath(manifest));
-            var folders = new[] { MetadataFolder, BinFolder }.Select(key => json.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? Path.GetFullPath(Path.Combine(baseDirectory, value.GetString())) : null).ToArray();
+            var entryFolders = new[] { MetadataFolder, BinFolder };
+            var folders = entryFolders.Select(key => json.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? Path.GetFullPath(Path.Combine(baseDirectory, value.GetString())) : null).ToArray();
             if (folders.Contains(null))
             {
                 Console.WriteLine($"Manifest must name the \"{MetadataFolder}\" and \"{BinFolder}\" folders: {manifest}");
@@ -77,7 +78,7 @@ namespace Zalbevan.ZalbevanPluginTool
                 return false;
             }
 
-            if (this.VerifyMetadata(Path.Combine(folders[0], MetadataFileName), name => ReadFile(Path.Combine(folders[0], name)), out var result) == false)
+            if (this.VerifyMetadataFolder(folders[0], out var result) == false)
             {
                 return false;
             }
@@ -87,7 +88,7 @@ namespace Zalbevan.ZalbevanPluginTool
             File.Delete(packagePath);
             using (var package = ZipFile.Open(packagePath, ZipArchiveMode.Create))
             {
-                foreach (var (folder, entryFolder) in folders.Zip(new[] { MetadataFolder, BinFolder }))
+                foreach (var (folder, entryFolder) in folders.Zip(entryFolders))
                 {
                     foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
                     {
@@ -180,6 +181,11 @@ namespace Zalbevan.ZalbevanPluginTool
             File.WriteAllText(codePath, code.ToString());
             Console.WriteLine($"Generated: {codePath}");
             return true;
+        }
+
+        private Boolean VerifyMetadataFolder(String folder, out ZalbevanPluginVerificationResult result)
+        {
+            return this.VerifyMetadata(Path.Combine(folder, MetadataFileName), name => ReadFile(Path.Combine(folder, name)), out result);
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ internal sealed class ClientConnection : BriroVikRawBase
         public int MillisecondsTimeout => millisecondsTimeout;
     }
 
-    private readonly BriroVikRawBase baseClass;
+    private readonly BriroVikRawBase parentConnection;
     private readonly WorkQueue<QueuedMessage> outgoingMessages;
     private readonly EventWaitHandle disconnectedEvent = new(false, EventResetMode.ManualReset); // Waiting for Disconnect
     private readonly EventWaitHandle closingConnections = new(false, EventResetMode.ManualReset); // Closing down all connections
@@ -56,10 +56,10 @@ internal sealed class ClientConnection : BriroVikRawBase
     /// <returns>True if the connection is opened.</returns>
     public bool IsConnected => Volatile.Read(ref connectionId) != IntPtr.Zero;
 
-    public ClientConnection(BriroVikRawBase baseClass)
-        : base(baseClass)
+    public ClientConnection(BriroVikRawBase parentConnection)
+        : base(parentConnection)
     {
-        this.baseClass = baseClass;
+        this.parentConnection = parentConnection;
         outgoingMessages = new WorkQueue<QueuedMessage>(SendMessageCallback);
     }
 
@@ -162,7 +162,7 @@ internal sealed class ClientConnection : BriroVikRawBase
         outgoingMessages.Stop();
     }
 
-    internal override void OnClientDisconnected(IntPtr connectionId) => baseClass.OnClientDisconnected(connectionId);
+    internal override void OnClientDisconnected(IntPtr connectionId) => parentConnection.OnClientDisconnected(connectionId);
 
     /// <summary>
     /// Read a message from the end point asynchronously.
@@ -185,7 +185,7 @@ internal sealed class ClientConnection : BriroVikRawBase
             case ErrorCode.OK:
             {
                 var buffer = GetBytes(message, messageLength);
-                baseClass.RaiseMessageReceivedEvent(connectionId, buffer);
+                parentConnection.RaiseMessageReceivedEvent(connectionId, buffer);
                 ReadAsync();
                 return;
             }
@@ -226,8 +226,8 @@ internal sealed class ClientConnection : BriroVikRawBase
     {
         try
         {
-            if (TryGetConnectionByConnectionId(connectionId, out var removeMe) == false) { return; }
-            removeMe.OnReadCompleted(result, message, messageLength);
+            if (TryGetConnectionByConnectionId(connectionId, out var connection) == false) { return; }
+            connection.OnReadCompleted(result, message, messageLength);
         }
         catch (Exception ex)
         {
@@ -308,8 +308,8 @@ internal sealed class ClientConnection : BriroVikRawBase
     {
         try
         {
-            if (TryGetConnectionByConnectionId(connectionId, out var removeMe) == false) { return; }
-            removeMe.OnWriteCompleted(result);
+            if (TryGetConnectionByConnectionId(connectionId, out var connection) == false) { return; }
+            connection.OnWriteCompleted(result);
         }
         catch (Exception ex)
         {
@@ -341,9 +341,9 @@ internal sealed class ClientConnection : BriroVikRawBase
         return retval;
     }
 
-    private static bool TryGetConnectionByConnectionId(IntPtr connectionId, out ClientConnection removeMe)
+    private static bool TryGetConnectionByConnectionId(IntPtr connectionId, out ClientConnection connection)
     {
-        if (Connections.TryGetValue(connectionId, out removeMe)) { return true; }
+        if (Connections.TryGetValue(connectionId, out connection)) { return true; }
         TraceError(LOG_PREFIX, $"connectionId {connectionId} not found.");
         return false;
     }

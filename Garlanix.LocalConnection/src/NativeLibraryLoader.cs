@@ -27,11 +27,11 @@ internal class NativeLibraryLoader
     {
       // The library is looked for in the app base directory first, then in the platform
       // subdirectory. Every OS other than Windows uses the Linux directory name.
-      string coreLibraryName = Path.Combine(AppContext.BaseDirectory, NativeLibraryNames.CORE_LIBARARY);
+      string coreLibraryName = Path.Combine(AppContext.BaseDirectory, NativeLibraryNames.CORE_LIBRARY);
       if (!File.Exists(coreLibraryName))
       {
         string platformDirName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? NativeLibraryNames.PLATFORM_DIR_NAME_WINDOWS : NativeLibraryNames.PLATFORM_DIR_NAME_LINUX;
-        coreLibraryName = Path.Combine(AppContext.BaseDirectory, platformDirName, NativeLibraryNames.CORE_LIBARARY);
+        coreLibraryName = Path.Combine(AppContext.BaseDirectory, platformDirName, NativeLibraryNames.CORE_LIBRARY);
       }
 
       try
@@ -71,7 +71,7 @@ internal class NativeLibraryLoader
   private IntPtr DllImportResolver(String libraryName, Assembly assembly, DllImportSearchPath? dllImportSearchPath)
   {
     // For any other name, IntPtr.Zero makes the runtime fall back to its default probing.
-    if(libraryName.EqualsNoCase(NativeLibraryNames.CORE_LIBARARY))
+    if(libraryName.EqualsNoCase(NativeLibraryNames.CORE_LIBRARY))
     {
       return _coreLibraryPtr;
     }

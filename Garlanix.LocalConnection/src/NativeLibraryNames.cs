@@ -4,7 +4,7 @@
 /// </summary>
 internal static class NativeLibraryNames
 {
-  public const string CORE_LIBARARY = "GarlanixLocalConnectionNativeLibrary.dll";
+  public const string CORE_LIBRARY = "GarlanixLocalConnectionNativeLibrary.dll";
   public const string PLATFORM_DIR_NAME_WINDOWS = "win-x64";
   public const string PLATFORM_DIR_NAME_LINUX = "linux-x64";
 }

@@ -23,7 +23,7 @@ internal static class PacketCodec
 
     public const uint FlagsLimit = 8388608u;
 
-    public const uint FlagsMask = 8388305u;
+    public const uint MaxContentLength = 8388305u;
 
     private const byte s_version = 1;
 
@@ -156,9 +156,9 @@ internal static class PacketCodec
     }
 
     /// <summary>
-    /// Refuses an empty name, null content, content longer than FlagsMask bytes, or a name over 32
-    /// UTF-8 bytes. Otherwise outPackage is exactly one frame long. On false, outPackage is null
-    /// unless the writing itself threw.
+    /// Refuses an empty name, null content, content longer than MaxContentLength bytes, or a name
+    /// over 32 UTF-8 bytes. Otherwise outPackage is exactly one frame long. On false, outPackage is
+    /// null unless the writing itself threw.
     /// </summary>
     [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Security", "CA2119:Seal methods that satisfy private interfaces", Justification = "<Pending>")]
     [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:Do not catch general exception types", Justification = "<Pending>")]
@@ -179,10 +179,10 @@ internal static class PacketCodec
                 TraceLogger.TraceError($"BriroVik ERROR {nameof(PacketCodec)}.{nameof(TryPack)}: Invalid argument");
                 return false;
             }
-            if (content.Length > FlagsMask)
+            if (content.Length > MaxContentLength)
             {
                 TraceLogger.TraceWarning(
-                    $"BriroVik WARNING {nameof(PacketCodec)}.{nameof(TryPack)}: Content exceeds packable range: {content.Length} > {FlagsMask}");
+                    $"BriroVik WARNING {nameof(PacketCodec)}.{nameof(TryPack)}: Content exceeds packable range: {content.Length} > {MaxContentLength}");
                 return false;
             }
 

@@ -34,7 +34,7 @@ public class BriroVikRawServer : BriroVikRawBase
     /// True once the native handle has been created and registered; Cleanup uses it to decide
     /// whether to unregister and dispose the handle, so a failed Create leaves nothing to release.
     /// </summary>
-    private bool hasLogSink;
+    private bool nativeServerCreated;
 
     private bool isListening;
 
@@ -87,7 +87,7 @@ public class BriroVikRawServer : BriroVikRawBase
                 }
 
                 ServerName = serverName;
-                hasLogSink = false;
+                nativeServerCreated = false;
                 simpleServerConfig = GetConfig(3_000);
 
                 // Create the server
@@ -106,7 +106,7 @@ public class BriroVikRawServer : BriroVikRawBase
                 // this instance.
                 Servers[ServerId] = this;
                 ServerShim.SetLogCallback(ServerId, LogMessage);
-                hasLogSink = true;
+                nativeServerCreated = true;
 
                 if (ServerShim.Start(ServerId, Connected) == false)
                 {
@@ -251,8 +251,8 @@ public class BriroVikRawServer : BriroVikRawBase
             this.IsListening = false;
         }
 
-        if (this.hasLogSink) { Servers.TryRemove(this.ServerId, out _); }
-        if (this.hasLogSink) { ServerShim.Dispose(this.ServerId); this.ServerId = IntPtr.Zero; this.hasLogSink = false; }
+        if (this.nativeServerCreated) { Servers.TryRemove(this.ServerId, out _); }
+        if (this.nativeServerCreated) { ServerShim.Dispose(this.ServerId); this.ServerId = IntPtr.Zero; this.nativeServerCreated = false; }
 
         this.ServerName = null;
     }
@@ -279,8 +279,8 @@ public class BriroVikRawServer : BriroVikRawBase
     {
         try
         {
-            if (TryGetServer(serverId, out var connection) == false) { return; }
-            connection.OnClientConnected(connectionId);
+            if (TryGetServer(serverId, out var server) == false) { return; }
+            server.OnClientConnected(connectionId);
         }
         catch (Exception ex)
         {
@@ -330,9 +330,9 @@ public class BriroVikRawServer : BriroVikRawBase
         return false;
     }
 
-    private static bool TryGetServer(IntPtr serverId, out BriroVikRawServer connection)
+    private static bool TryGetServer(IntPtr serverId, out BriroVikRawServer server)
     {
-        if (Servers.TryGetValue(serverId, out connection)) { return true; }
+        if (Servers.TryGetValue(serverId, out server)) { return true; }
         TraceError(LOG_PREFIX, $"Failed getting connection for serverId {serverId}");
         return false;
     }

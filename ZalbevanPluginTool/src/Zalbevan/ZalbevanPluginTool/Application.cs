@@ -144,14 +144,14 @@ namespace Zalbevan.ZalbevanPluginTool
 
             Console.WriteLine();
             // Example paths use the current platform's separator character.
-            var seperator = System.IO.Path.DirectorySeparatorChar;
+            var separator = System.IO.Path.DirectorySeparatorChar;
 
             Console.WriteLine("Examples:");
             Console.WriteLine("    ZalbevanPluginTool uninstall --product \"Fractalsoft.HelloWorld\"");
-            Console.WriteLine($"    ZalbevanPluginTool pack --manifest \"C:{seperator}MyPlugin{seperator}ZalbevanPackage{seperator}manifest.json\" --output \"C:{seperator}MyPlugin{seperator}Output\"");
-            Console.WriteLine($"    ZalbevanPluginTool install --path \"C:{seperator}com.calbelia.myplugin.lplug\"");
-            Console.WriteLine($"    ZalbevanPluginTool verify --path \"C:{seperator}com.calbelia.myplugin.lplug\"");
-            Console.WriteLine($"    ZalbevanPluginTool machine --path \"C:{seperator}com.calbelia.myplugin.lplug\"");
+            Console.WriteLine($"    ZalbevanPluginTool pack --manifest \"C:{separator}MyPlugin{separator}ZalbevanPackage{separator}manifest.json\" --output \"C:{separator}MyPlugin{separator}Output\"");
+            Console.WriteLine($"    ZalbevanPluginTool install --path \"C:{separator}com.calbelia.myplugin.lplug\"");
+            Console.WriteLine($"    ZalbevanPluginTool verify --path \"C:{separator}com.calbelia.myplugin.lplug\"");
+            Console.WriteLine($"    ZalbevanPluginTool machine --path \"C:{separator}com.calbelia.myplugin.lplug\"");
             Console.WriteLine("    ZalbevanPluginTool yaml --path \"com.calbelia.myplugin.lplug\"");
 
             // The base class adds its own help, and its return value becomes the exit code.

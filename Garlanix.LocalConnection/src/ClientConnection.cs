@@ -93,7 +93,6 @@ internal sealed class ClientConnection : BriroVikRawBase
     /// </summary>
     public bool Open(IntPtr connectionId)
     {
-        bool retval;
         lock (this.syncLock)
         {
             if (IsConnected)
@@ -109,10 +108,8 @@ internal sealed class ClientConnection : BriroVikRawBase
             outgoingMessages.Start();
             disconnectedEvent.Reset();
             ReadAsync();
-            retval = true;
+            return true;
         }
-
-        return retval;
     }
 
     public bool Close() => Close(3_000);
@@ -135,14 +132,13 @@ internal sealed class ClientConnection : BriroVikRawBase
             StopMessageQueue();
             ConnectionInterop.Close(connectionId);
             waitHandle = disconnectedEvent;
-            retval = true;
         }
 
         // Waits outside the lock because the disconnect path takes syncLock before setting
         // disconnectedEvent. A disposed handle means the connection is already gone, so that
         // counts as closed.
         try { retval = waitHandle.WaitOne(millisecondsTimeout); }
-        catch (ObjectDisposedException) { retval = true; return retval; }
+        catch (ObjectDisposedException) { return true; }
         // On timeout the disconnect path runs here with the cached handle, since only that path
         // clears connectionId.
         if (retval == false)

@@ -23,7 +23,7 @@ internal static class PacketCodec
 
     public const uint FlagsLimit = 8388608u;
 
-    public const uint MaxContentLength = 8388305u;
+    public const uint MaxContentLength = global::Garlanix.LocalConnection.BriroVik.MaxMessageSize;
 
     private const byte s_version = 1;
 
@@ -59,7 +59,7 @@ internal static class PacketCodec
     public static bool TryUnpack(byte[] data, out string outName, out global::Garlanix.LocalConnection.BriroVikFlags outFlags, out byte[] outContent)
     {
         outName = null;
-        outFlags = (global::Garlanix.LocalConnection.BriroVikFlags)0;
+        outFlags = global::Garlanix.LocalConnection.BriroVikFlags.None;
         outContent = null;
 
         try
@@ -208,7 +208,7 @@ internal static class PacketCodec
                 writerOutput.Write(s_prefix);
 
                 // Format version.
-                writerOutput.Write((byte)s_version);
+                writerOutput.Write(s_version);
 
                 // Flags.
                 writerOutput.Write((ushort)flags);

@@ -43,7 +43,7 @@ internal sealed class WorkQueue<T> : global::System.IDisposable
         // Both signals are manual-reset, so each stays set until code resets it. Quit keeps the
         // loop exiting until the next Start, and a message signal set during a drain still wakes
         // the next wait.
-        global::System.Threading.EventWaitHandle[] signals = new[]
+        this.threadSignals = new[]
         {
             // Quit signal.
             new global::System.Threading.EventWaitHandle(false, global::System.Threading.EventResetMode.ManualReset),
@@ -51,8 +51,6 @@ internal sealed class WorkQueue<T> : global::System.IDisposable
             // Message signal.
             new global::System.Threading.EventWaitHandle(false, global::System.Threading.EventResetMode.ManualReset)
         };
-
-        this.threadSignals = signals;
     }
 
     /// <summary>

@@ -184,9 +184,6 @@ namespace Garlanix.LocalConnection
         /// <returns>A bool that says whether the operation was successful as expected</returns>
         private bool ConnectAny(string serverName, int millisecondsTimeout)
         {
-            // Stays false on every early return, so a rejected call always reports failure.
-            bool connected = false;
-
             // For example, a timeout of 5000 gives a synchronous connect with a 5000 ms wait,
             // while -1 gives an asynchronous one.
             bool async = millisecondsTimeout < 0;
@@ -204,7 +201,7 @@ namespace Garlanix.LocalConnection
                     // The empty-name rejection is logged as an error, not as a warning.
                     TraceError("Empty server name is invalid");
                     // Returns false without contacting the raw client.
-                    return connected;
+                    return false;
                 }
 
                 // Client connected?
@@ -215,17 +212,14 @@ namespace Garlanix.LocalConnection
                     TraceWarning("Client to server [" + ServerName + "] already");
                     // Unlike `DisconnectAny`, which treats "already disconnected" as success, a
                     // duplicate connect reports false.
-                    return connected;
+                    return false;
                 }
 
                 // Do the raw connect thing, still under the lock, so another connect or `Dispose`
                 // cannot run between the check above and this call
-                bool result = async ?
+                return async ?
                     RawClient.ConnectAsync(serverName) :
                     RawClient.Connect(serverName, millisecondsTimeout);
-
-                // Done
-                return result;
             }
         }
         #endregion
@@ -293,12 +287,9 @@ namespace Garlanix.LocalConnection
                 }
 
                 // Do the raw disconnect thing
-                bool result = async ?
+                return async ?
                     RawClient.DisconnectAsync() :
                     RawClient.Disconnect(millisecondsTimeout);
-
-                // Done
-                return result;
             }
         }
         #endregion

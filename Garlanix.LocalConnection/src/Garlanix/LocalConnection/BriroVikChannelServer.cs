@@ -122,9 +122,6 @@ namespace Garlanix.LocalConnection
         /// See also <see cref="Stop"/>
         public bool Start(string serverName)
         {
-            // Stays false on every early return, including when the raw server fails to start.
-            bool started = false;
-
             // Aquire server lock
             lock (m_syncLock)
             {
@@ -137,7 +134,7 @@ namespace Garlanix.LocalConnection
                     // A bad name is logged and the raw server is never touched.
                     TraceError("Bad server name");
                     // Returns false and leaves the started flag unchanged.
-                    return started;
+                    return false;
                 }
 
                 // Already started?
@@ -147,12 +144,12 @@ namespace Garlanix.LocalConnection
                     // to switch names.
                     TraceError("Server already started");
                     // Returns false and keeps the running server as it is.
-                    return started;
+                    return false;
                 }
 
                 // Start raw server
                 if (!RawServer.Start(serverName))
-                    return started;
+                    return false;
 
                 // Set state
                 m_started = true;
@@ -160,13 +157,10 @@ namespace Garlanix.LocalConnection
                 // Notify
                 TraceInfo("Server [" + ServerName + "] started");
 
-                // Done
-                started = true;
+                // True only when `RawServer.Start` succeeded and `m_started` was set. A failed raw
+                // start leaves the flag false, so `Start` can be retried.
+                return true;
             }
-
-            // True only when `RawServer.Start` succeeded and `m_started` was set. A failed raw
-            // start leaves the flag false, so `Start` can be retried.
-            return started;
         }
 
         /// <summary>
@@ -176,10 +170,6 @@ namespace Garlanix.LocalConnection
         /// See also <see cref="Start"/>
         public bool Stop()
         {
-            // Stays false when the server was not started; otherwise `m_started` is cleared right
-            // after the raw stop call, regardless of any result the raw server reports.
-            bool stopped = false;
-
             // Aquire server lock
             lock (m_syncLock)
             {
@@ -193,10 +183,11 @@ namespace Garlanix.LocalConnection
                     // Stopping twice, or stopping before any start, is logged as an error.
                     TraceError("Server start missing");
                     // Returns false with no call to the raw server.
-                    return stopped;
+                    return false;
                 }
 
-                // Stop our raw server
+                // Stop our raw server. `m_started` is cleared right after, regardless of any result
+                // the raw server reports.
                 RawServer.Stop();
 
                 // Set state
@@ -205,13 +196,10 @@ namespace Garlanix.LocalConnection
                 // Notify
                 TraceInfo("Server [" + ServerName + "] stopped");
 
-                // Done
-                stopped = true;
+                // True means this wrapper moved from started to stopped; a later `Start` is allowed
+                // again.
+                return true;
             }
-
-            // True means this wrapper moved from started to stopped; a later `Start` is allowed
-            // again.
-            return stopped;
         }
         #endregion
 

@@ -457,7 +457,6 @@ namespace Garlanix.LocalConnection
             // OnClientDisconnected from rearming the timer, makes the timer handler return, and
             // wakes a Connect that is waiting. Clearing ServerName drops the target of any later
             // reconnect.
-            bool result;
             lock (_clientLock)
             {
                 if (!_disposed)
@@ -469,10 +468,8 @@ namespace Garlanix.LocalConnection
                 Cleanup();
                 ServerName = null;
                 TraceInfo($"DisconnectAsync complete. IsDisconnected: {!IsConnected}");
-                result = (!IsConnected);
+                return !IsConnected;
             }
-
-            return result;
         }
 
         /// <summary>
@@ -619,7 +616,7 @@ namespace Garlanix.LocalConnection
         /// </summary>
         private void OnFailedConnection(ConnectionError error)
         {
-            TraceInfo($"Connection failed. (ClientConnectionFaileEventArgs.ErrorCode: {(int)(ushort)error} (ClientConnectionFaileEventArgs.ErrorType: {error}))");
+            TraceInfo($"Connection failed. (ClientConnectionFaileEventArgs.ErrorCode: {(ushort)error} (ClientConnectionFaileEventArgs.ErrorType: {error}))");
             var connectionFailedEvent = _clientConnectionFailedEvent;
             if (connectionFailedEvent != null)
             {

@@ -57,7 +57,7 @@ public class BriroVikRawServer : BriroVikRawBase
         private set => isListening = value;
     }
 
-    public BriroVikRawServer() : base("RS")
+    public BriroVikRawServer() : base(LOG_PREFIX)
     {
     }
 
@@ -70,8 +70,6 @@ public class BriroVikRawServer : BriroVikRawBase
     /// </summary>
     public bool Start(string serverName)
     {
-        var simpleServerConfig = default(Config);
-
         lock (this.syncLock)
         {
             try
@@ -88,10 +86,9 @@ public class BriroVikRawServer : BriroVikRawBase
 
                 ServerName = serverName;
                 nativeServerCreated = false;
-                simpleServerConfig = GetConfig(3_000);
 
                 // Create the server
-                if (ServerShim.Create(ServerName, simpleServerConfig, out var newServerId) == false)
+                if (ServerShim.Create(ServerName, GetConfig(3_000), out var newServerId) == false)
                 {
                     Cleanup();
                     TraceError("Failed to create server.");
@@ -197,10 +194,9 @@ public class BriroVikRawServer : BriroVikRawBase
     /// </summary>
     public bool SendMessageAsync(byte[] message, int millisecondsTimeout)
     {
-        var conns = GetConnections();
         var retval = true;
 
-        foreach (var conn in conns)
+        foreach (var conn in GetConnections())
         {
             if (conn.SendMessageAsync(message, millisecondsTimeout) == false) { retval = false; }
         }

@@ -45,9 +45,8 @@ namespace Zalbevan.ZalbevanPluginTool
             // Timing starts here, so the reported time covers only the command itself.
             var time = new TimeElapsed();
             var tool = new ZalbevanPluginToolbox();
-            var command = this.CommandLine.Command;
 
-            switch (command)
+            switch (this.CommandLine.Command)
             {
                 case "g":
                 case "generate":
@@ -88,8 +87,7 @@ namespace Zalbevan.ZalbevanPluginTool
                     jsonData.Icon48x48 = TrimIconBytes(jsonData.Icon48x48);
                     jsonData.Icon256x256 = TrimIconBytes(jsonData.Icon256x256);
 
-                    var jsonText = JsonHelpers.SerializeAnyObject(jsonData);
-                    Console.WriteLine(jsonText);
+                    Console.WriteLine(JsonHelpers.SerializeAnyObject(jsonData));
                     break;
 
                 case "u":
@@ -115,10 +113,8 @@ namespace Zalbevan.ZalbevanPluginTool
 
             // Milliseconds become seconds with three decimals, so 1234 ms prints as "1.234
             // seconds".
-            var resultText = $"Result: {(success ? "Success" : "Failed")}\n" +
-                             $"Execution time: {(time.TotalMilliseconds / 1000.0):0.000} seconds";
-
-            Console.WriteLine(resultText);
+            Console.WriteLine($"Result: {(success ? "Success" : "Failed")}\n" +
+                              $"Execution time: {(time.TotalMilliseconds / 1000.0):0.000} seconds");
             // Exit code 0 means success and 2 means failure.
             return success ? 0 : 2;
         }
